@@ -12,11 +12,7 @@ namespace EmguCVCalss
     /// </summary>
     public static class DetectFace
     {
-        /// <summary>
-        /// faces is a value parameter; assigning it inside does not reach the caller, so only
-        /// detectionTime is observable.
-        /// </summary>
-        public static void Detect(IInputArray image, String faceFileName, System.Drawing.Rectangle[] faces, out long detectionTime)
+        public static void Detect(IInputArray image, String faceFileName, out System.Drawing.Rectangle[] faces, out long detectionTime)
         {
             Stopwatch watch;
             //Read the HaarCascade objects, 使用GPU加速
@@ -31,8 +27,6 @@ namespace EmguCVCalss
                         face.ScaleFactor = 1.1;
                         face.MinNeighbors = 10;
                         face.MinObjectSize = System.Drawing.Size.Empty;
-                        // GPU timing starts after the classifier is loaded, while the CPU timing
-                        // includes loading the cascade file.
                         watch = Stopwatch.StartNew();
                         // Assumes a three-channel Bgr input.
                         using (CudaImage<Bgr, Byte> gpuImage = new CudaImage<Bgr, byte>(image))
@@ -48,11 +42,11 @@ namespace EmguCVCalss
                 else
                 {
                     //Read the HaarCascade objects
-                    watch = Stopwatch.StartNew();
                     // The cascade is read from faceFileName on every call.
                     using (CascadeClassifier face = new CascadeClassifier(faceFileName))
                     using (UMat ugray = new UMat())
                     {
+                        watch = Stopwatch.StartNew();
                         // The CPU path also expects Bgr input for the gray conversion.
                         CvInvoke.CvtColor(image, ugray, ColorConversion.Bgr2Gray);
                         //normalizes brightness and increases contrast of the image

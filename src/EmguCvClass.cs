@@ -73,9 +73,7 @@ namespace EmguCVCalss
                     sourceImage = new Mat(mat, new Rectangle(new Point(mat.Size.Width / 2 - textImage.Width / 2, y), textImage.Size));
                     break;
                 case Position.Center://中部
-                    // Center here uses half the text height as y, so the text sits near the top
-                    // edge rather than vertically centred.
-                    sourceImage = new Mat(mat, new Rectangle(new Point(mat.Size.Width / 2 - textImage.Width / 2, textImage.Height / 2), textImage.Size));
+                    sourceImage = new Mat(mat, new Rectangle(new Point(mat.Size.Width / 2 - textImage.Width / 2, mat.Size.Height / 2 - textImage.Height / 2), textImage.Size));
                     break;
             }
             Image<Bgr, Byte> waterImage = new Image<Bgr, byte>(textImage);//水印图片
@@ -83,8 +81,8 @@ namespace EmguCVCalss
             // text must fit inside the photo or the ROI constructor fails.
             CvInvoke.AddWeighted(waterImage.Mat, alpha1, sourceImage, alpha2, gamma1, sourceImage); //调整水印图片的权重来改变绘制效果
             measureImage.Dispose();
-            // The photo is changed in place; the returned Mat is the text image, not the photo.
-            return waterImage.Mat;
+            // The photo is changed in place and returned.
+            return mat;
         }
         /// <summary>
         /// 水印方法2，在有采图框的时候加水印，请不要重复调用
@@ -222,9 +220,8 @@ namespace EmguCVCalss
                 {
                     height = rect.Height;
                 }
-                // Positive offsets move the crop left and up here.
-                x = x - OffsetLeftRight;
-                y = y - OffsetUpDown;
+                x = x + OffsetLeftRight;
+                y = y + OffsetUpDown;
                 // Crops that leave the image are not clamped; a placeholder image loaded from the
                 // working directory is returned.
                 if (y < 0 || x < 0 || (y + height) > face_image.Height || (x + width) > face_image.Width)
@@ -236,11 +233,10 @@ namespace EmguCVCalss
                     rect.Location = new Point(x, y);
                     rect.Width = width;
                     rect.Height = height;
-                    // Draws on the caller's image, so the returned crop and the source both carry
-                    // this line.
+                    // Draws on the caller's image; the crop below leaves this line out.
                     CvInvoke.Rectangle(face_image, rect, new MCvScalar(0, 0, 255), 1, LineType.EightConnected, 0); //标红人脸大小方便调整参数
                     //还原红线
-                    rect = new Rectangle(new Point(rect.Location.X + 1, rect.Location.Y + 1), new Size(rect.Size.Width - 1, rect.Height - 1));
+                    rect = new Rectangle(new Point(rect.Location.X + 1, rect.Location.Y + 1), new Size(rect.Size.Width - 2, rect.Height - 2));
                     // The crop shares memory with face_image.
                     Result = new Mat(face_image, rect);//找到人脸，取检测到的rect输出Mat
                 }
