@@ -29,9 +29,9 @@ namespace EmguCVCalss
         public static Mat BitbmpToMat(Bitmap bmp)
         {
             Image<Bgra, Byte> image = new Image<Bgra, byte>(bmp);
-            // Returns the Mat owned by the Image wrapper, with four channels (Bgra) taken from the
-            // bitmap.
-            return image.Mat;
+            // Returns a copy of the Image wrapper's Mat, with four channels (Bgra) taken from the
+            // bitmap, so it outlives the wrapper.
+            return image.Mat.Clone();
         }
         /// <summary>
         /// 水印方法1，在只有采图框的时候加水印，请不要重复调用
@@ -56,6 +56,7 @@ namespace EmguCVCalss
             Bitmap measureImage = new Bitmap(800, 600);
             Graphics Drawprocess = Graphics.FromImage(measureImage);
             sizef = Drawprocess.MeasureString(watermarkText, font);
+            Drawprocess.Dispose();
             // Measured size is truncated to whole pixels, so the text image can be up to one pixel
             // smaller than the drawn string.
             Bitmap textImage = new Bitmap((int)sizef.Width, (int)sizef.Height);
@@ -81,6 +82,7 @@ namespace EmguCVCalss
             // text must fit inside the photo or the ROI constructor fails.
             CvInvoke.AddWeighted(waterImage.Mat, alpha1, sourceImage, alpha2, gamma1, sourceImage); //调整水印图片的权重来改变绘制效果
             measureImage.Dispose();
+            Drawprocess.Dispose(); font.Dispose(); textImage.Dispose(); waterImage.Dispose();
             // The photo is changed in place and returned.
             return mat;
         }
@@ -101,6 +103,7 @@ namespace EmguCVCalss
             Bitmap measureImage = new Bitmap(800, 600);
             Graphics Drawprocess = Graphics.FromImage(measureImage);
             sizef = Drawprocess.MeasureString(watermarkText, font);
+            Drawprocess.Dispose();
             // Width is capped at the photo width so the region fits horizontally; longer text is
             // clipped on the right.
             Bitmap textImage = new Bitmap((sizef.Width > mat.Width )? mat.Width: (int)sizef.Width, (int)sizef.Height);
@@ -127,6 +130,7 @@ namespace EmguCVCalss
             // saturate, black pixels only dim the photo.
             CvInvoke.AddWeighted(waterImage.Mat, 1.0, sourceImage, alpha, 0.0, sourceImage); //调整水印图片的权重来改变绘制效果
             measureImage.Dispose();
+            Drawprocess.Dispose(); font.Dispose(); textImage.Dispose(); waterImage.Dispose();
         }
         /// <summary>
         /// 加载摄像头

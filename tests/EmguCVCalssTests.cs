@@ -21,7 +21,7 @@ namespace EmguCVCalss.Tests
             using (Bitmap bmp = new Bitmap(width, height))
             {
                 using (Graphics g = Graphics.FromImage(bmp)) g.Clear(Gray);
-                return new Image<Bgr, byte>(bmp).Mat;
+                return new Image<Bgr, byte>(bmp).Mat.Clone();
             }
         }
 

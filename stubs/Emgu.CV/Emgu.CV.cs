@@ -41,6 +41,7 @@ namespace Emgu.CV
         public Size Size { get { Native.mat_size(Ptr, out int width, out int height); return new Size(width, height); } }
         public int Width => Size.Width;
         public int Height => Size.Height;
+        public Mat Clone() => new Mat(Native.mat_clone(Ptr));
         public void Save(string fileName) { Native.Check(Native.mat_write(Ptr, Native.LocalPath(fileName))); }
         public virtual InputArray GetInputArray() => new InputArray(Ptr, InputArray.Type.Mat);
         public void Dispose() { Native.mat_release(Ptr); Ptr = IntPtr.Zero; GC.SuppressFinalize(this); }
@@ -53,7 +54,7 @@ namespace Emgu.CV
         public override InputArray GetInputArray() => new InputArray(Ptr, InputArray.Type.UMat);
     }
 
-    public class Image<TColor, TDepth> where TColor : struct, IColor
+    public class Image<TColor, TDepth> : IDisposable where TColor : struct, IColor
     {
         /// <summary>Copies the bitmap's pixels; TColor is Bgr or Bgra, TDepth is byte.</summary>
         public Image(Bitmap bmp)
@@ -68,6 +69,7 @@ namespace Emgu.CV
         }
 
         public Mat Mat { get; }
+        public void Dispose() => Mat.Dispose();
     }
 
     public static class CvInvoke
@@ -142,6 +144,7 @@ namespace Emgu.CV
         [DllImport(Lib)] static extern IntPtr shim_error();
         [DllImport(Lib)] internal static extern IntPtr mat_new();
         [DllImport(Lib)] internal static extern void mat_release(IntPtr mat);
+        [DllImport(Lib)] internal static extern IntPtr mat_clone(IntPtr mat);
         [DllImport(Lib)] internal static extern void mat_size(IntPtr mat, out int width, out int height);
         [DllImport(Lib)] internal static extern int mat_roi(IntPtr parent, int x, int y, int width, int height, out IntPtr roi);
         [DllImport(Lib)] internal static extern int mat_read(string fileName, int mode, out IntPtr mat);

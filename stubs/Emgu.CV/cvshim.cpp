@@ -23,6 +23,7 @@ const char* shim_error() { return lastError.c_str(); }
 
 Mat* mat_new() { return new Mat(); }
 void mat_release(Mat* mat) { delete mat; }
+Mat* mat_clone(Mat* mat) { return new Mat(mat->clone()); }
 void mat_size(Mat* mat, int* width, int* height) { *width = mat->cols; *height = mat->rows; }
 
 int mat_roi(Mat* parent, int x, int y, int width, int height, Mat** roi)
